@@ -125,7 +125,7 @@ namespace StandFirm
             return Uri.TryCreate(uri, UriKind.Absolute, out u)
                 && (u.Scheme == Uri.UriSchemeHttps || u.Scheme == Uri.UriSchemeHttp)
                 && (u.Host.Equals(SiteHost, StringComparison.OrdinalIgnoreCase)
-                    || u.Host.EndsWith(".app-site.example", StringComparison.OrdinalIgnoreCase));
+                    || u.Host.EndsWith("." + SiteHost, StringComparison.OrdinalIgnoreCase));
         }
 
         static bool IsInternal(string uri)
